@@ -13,7 +13,6 @@ using Avalonia.Media;
 using System.Collections;
 using Avalonia.LogicalTree;
 using Choreo.App.Avalonia.Controls;
-using Choreo.App.Serialization.Json;
 using LibVLCSharp;
 using Choreo.App.Avalonia.Audio;
 
@@ -103,11 +102,6 @@ public sealed partial class MainWindow : Window
         RefreshTeamTab();
 
         MarkClean();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
     }
 
     private void MarkDirty()

@@ -425,7 +425,7 @@ namespace Choreo.App.Avalonia.Controls
                     }
 
                     // Marker
-                    var markerColor = selected
+                    IBrush markerColor = selected
                         ? new SolidColorBrush(Color.FromArgb(255, 80, 190, 255))
                         : Brushes.Gainsboro;
 

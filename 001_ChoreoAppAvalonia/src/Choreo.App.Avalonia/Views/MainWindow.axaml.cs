@@ -56,6 +56,14 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             return;
         }
+
+        // Rotate -45 / +45: Q / E, unless a text box is being typed into
+        if ((e.Key == Key.Q || e.Key == Key.E) && e.KeyModifiers == KeyModifiers.None && e.Source is not TextBox)
+        {
+            if (e.Key == Key.Q) RotateLeft_Click(sender, e);
+            else RotateRight_Click(sender, e);
+            e.Handled = true;
+        }
     }
 
     // -----------------------
@@ -519,6 +527,7 @@ public sealed partial class MainWindow : Window
 
         // Ensure Routine.Athletes is updated too (DisplayName/NumberOrLabel/Name fields)
         TryAddRoutineAthlete(pid, newName, newName, role: "", notes: "");
+        _routine.SetAthleteForPerformer(pid, pid);
 
         // Initialize a starting pose for the current formation so the performer can be selected/edited
         var f = _routine.GetOrCreateFormation(_currentCount);

@@ -600,13 +600,13 @@ public sealed partial class MainWindow
         ExecutePoseEdit("Rotate CW 45", () => GetFloor()?.RotateSelectionCW45());
 
     private void ArrangeGrid_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e) =>
-        ExecutePoseEdit("Arrange Grid", () => GetFloor()?.ArrangeSelectionGrid(spacingInches: 6.0));
+        ExecutePoseEdit("Arrange Grid", () => GetFloor()?.ArrangeSelectionGrid(spacingFeet: 6.0));
 
     private void ArrangeLineH_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e) =>
-        ExecutePoseEdit("Arrange Line (H)", () => GetFloor()?.ArrangeSelectionLineHorizontal(spacingInches: 6.0));
+        ExecutePoseEdit("Arrange Line (H)", () => GetFloor()?.ArrangeSelectionLineHorizontal(spacingFeet: 6.0));
 
     private void ArrangeLineV_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e) =>
-        ExecutePoseEdit("Arrange Line (V)", () => GetFloor()?.ArrangeSelectionLineVertical(spacingInches: 6.0));
+        ExecutePoseEdit("Arrange Line (V)", () => GetFloor()?.ArrangeSelectionLineVertical(spacingFeet: 6.0));
 
     private void Snap1_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {

@@ -54,6 +54,12 @@ public sealed partial class MainWindow : Window
             return control;
         }
 
+        Slider Slid(Slider slider, EventHandler<RangeBaseValueChangedEventArgs> handler)
+        {
+            slider.ValueChanged += handler;
+            return slider;
+        }
+
         ScrollViewer ScrollPage(Control content) => new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -121,6 +127,7 @@ public sealed partial class MainWindow : Window
                                 Children =
                                 {
                                     Clicked(new Button { Content = "⏮ -8", Width = 60 }, StepBackEightCounts_Click),
+                                    Clicked(new Button { Content = "-1", Width = 44 }, StepBackOneCount_Click),
                                     new Border
                                     {
                                         Background = LayoutBrush(0xFF1C2533),
@@ -128,6 +135,7 @@ public sealed partial class MainWindow : Window
                                         Padding = new Thickness(8, 3, 8, 3),
                                         Child = Named(new TextBlock { Foreground = white, Text = "8-Count: 1/1   Count: 1/8" }, "CountLabel")
                                     },
+                                    Clicked(new Button { Content = "+1", Width = 44 }, StepForwardOneCount_Click),
                                     Clicked(new Button { Content = "+8 ⏭", Width = 60 }, StepForwardEightCounts_Click)
                                 }
                             },
@@ -186,7 +194,8 @@ public sealed partial class MainWindow : Window
                 {
                     new TextBlock { [Grid.ColumnProperty] = 0, Foreground = soft, Text = "" },
                     new TextBlock { [Grid.ColumnProperty] = 1, Foreground = soft, Text = "", HorizontalAlignment = HorizontalAlignment.Center },
-                    new TextBlock { [Grid.ColumnProperty] = 2, Foreground = soft, Text = "", HorizontalAlignment = HorizontalAlignment.Right }
+                    new TextBlock { [Grid.ColumnProperty] = 2, Foreground = soft, Text = "", HorizontalAlignment = HorizontalAlignment.Right },
+                    Slid(Named(new Slider { [Grid.ColumnSpanProperty] = 3 }, "CountSlider"), CountSlider_ValueChanged)
                 }
             }
         };
@@ -282,7 +291,18 @@ public sealed partial class MainWindow : Window
                             Clicked(new Button { Content = "Mirror V" }, MirrorV_Click)
                         }
                     },
-                    new Separator()
+                    new Separator(),
+                    new TextBlock { Opacity = 0.8, Foreground = soft, Text = "Snap" },
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 8,
+                        Children =
+                        {
+                            Clicked(new Button { Content = "Snap 1.0" }, Snap1_Click),
+                            Clicked(new Button { Content = "Snap 0.5" }, Snap05_Click)
+                        }
+                    }
                 }
             })
         };
@@ -330,7 +350,7 @@ public sealed partial class MainWindow : Window
                                 Foreground = white
                             }, "FollowMusicCheck"),
                             new TextBlock { [Grid.RowProperty] = 1, [Grid.ColumnProperty] = 2, Foreground = soft, Text = "Music Pos", VerticalAlignment = VerticalAlignment.Center },
-                            Named(new Slider { [Grid.RowProperty] = 1, [Grid.ColumnProperty] = 3, Minimum = 0, Maximum = 1, Value = 0 }, "MusicPosSlider")
+                            Slid(Named(new Slider { [Grid.RowProperty] = 1, [Grid.ColumnProperty] = 3, Minimum = 0, Maximum = 1, Value = 0 }, "MusicPosSlider"), MusicPosSlider_ValueChanged)
                         }
                     },
                     new Separator(),

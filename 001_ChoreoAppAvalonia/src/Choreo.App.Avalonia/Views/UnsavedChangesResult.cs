@@ -1,0 +1,8 @@
+namespace Choreo.App.Avalonia.Views;
+
+public enum UnsavedChangesResult
+{
+    Save,
+    Discard,
+    Cancel
+}
