@@ -30,8 +30,14 @@ public static class Ui
 
     public static T Get<T>(this Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
+    /// <summary>Opens the left panel's tab, as a click on its header does, and gives its page.</summary>
     public static Control Tab(this Window window, string header)
-        => (Control)window.GetLogicalDescendants().OfType<TabItem>().Single(t => (string?)t.Header == header).Content!;
+    {
+        var tab = window.GetLogicalDescendants().OfType<TabItem>().Single(t => (string?)t.Header == header);
+        tab.IsSelected = true;
+        Pump();
+        return (Control)tab.Content!;
+    }
 
     public static void Click(this ILogical root, string content)
     {
@@ -41,10 +47,12 @@ public static class Ui
     }
 
     /// <summary>Clicks a button of the dialog the window has open (Save / Don't Save / Cancel, or an error's OK).</summary>
-    public static void Answer(this Window window, string content)
+    public static async Task Answer(this Window window, string content)
     {
-        WaitUntil(() => window.OwnedWindows.Count > 0);
+        await WaitUntil(() => window.OwnedWindows.Count > 0);
         window.OwnedWindows[0].Click(content);
+        await WaitUntil(() => window.OwnedWindows.Count == 0);
+        await Task.Delay(50);
     }
 
     public static void Type(this Window window, string boxName, string text)
@@ -56,8 +64,13 @@ public static class Ui
         Pump();
     }
 
+    public static string TempFile(string name) => Path.Combine(Path.GetTempPath(), $"cheersketch-{Guid.NewGuid():N}-{name}");
+
     public static Pose PoseOf(this Window window, Guid performerId)
         => window.Routine().GetOrCreateFormation(window.Floor().CurrentCount).PosesByPerformerId[performerId];
+
+    public static List<(double X, double Y)> Places(this Window window, params string[] names)
+        => names.Select(n => window.PoseOf(window.Performer(n))).Select(p => (p.X, p.Y)).ToList();
 
     public static Guid Performer(this Window window, string name) => window.Routine().Cast.Single(p => p.Name == name).Id;
 
@@ -68,6 +81,14 @@ public static class Ui
         var unit = floor.GetWorldPointFromScreen(new Point(1, 1)) - origin;
         var local = new Point((xFeet - origin.X) / unit.X, (yFeet - origin.Y) / unit.Y);
         return floor.TranslatePoint(local, window)!.Value;
+    }
+
+    public static void ClickMat(this Window window, double xFeet, double yFeet, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        var point = window.OnMat(xFeet, yFeet);
+        window.MouseDown(point, MouseButton.Left, modifiers);
+        window.MouseUp(point, MouseButton.Left, modifiers);
+        Pump();
     }
 
     public static void Drag(this Window window, Point from, Point to, MouseButton button = MouseButton.Left, RawInputModifiers modifiers = RawInputModifiers.None)
@@ -89,7 +110,8 @@ public static class Ui
 
     public static void Pump() => Dispatcher.UIThread.RunJobs();
 
-    public static void WaitUntil(Func<bool> condition, int milliseconds = 5000)
+    /// <summary>Lets the window's dispatcher run, its timers included, until the condition holds.</summary>
+    public static async Task WaitUntil(Func<bool> condition, int milliseconds = 5000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
         while (!condition())
@@ -99,8 +121,7 @@ public static class Ui
                 throw new TimeoutException("The window did not get there in time.");
             }
 
-            Pump();
-            Thread.Sleep(10);
+            await Task.Delay(10);
         }
     }
 }

@@ -898,6 +898,7 @@ namespace Choreo.App.Avalonia.Views
 
             PersistPhraseMarkersToRoutine();
             RefreshPhrasesUi();
+            MarkDirty();
 
             // Select the added/updated marker.
             var list = GetPhraseList();
@@ -939,6 +940,7 @@ namespace Choreo.App.Avalonia.Views
             _phraseItems.Remove(sel);
             PersistPhraseMarkersToRoutine();
             RefreshPhrasesUi();
+            MarkDirty();
         }
 
         /// <summary>

@@ -102,9 +102,17 @@ public sealed partial class MainWindow : Window
 
     private void GroupDelete_Click(object? sender, RoutedEventArgs e)
     {
-        if (_routine == null || _selectedGroup == null) return;
+        var group = _selectedGroup;
+        if (_routine == null || group == null) return;
 
-        _routine.Groups.Remove(_selectedGroup);
+        // Unselect it while the list still holds it, then drop it from the routine.
+        var list = GetGroupList();
+        if (list != null)
+        {
+            list.SelectedItem = null;
+        }
+
+        _routine.Groups.Remove(group);
         _selectedGroup = null;
         RefreshGroupsUi();
         MarkDirty();

@@ -338,6 +338,7 @@ public sealed partial class MainWindow : Window
         sel.Role = role;
         sel.Notes = notes;
 
+        RefreshGroupsUi();
         RefreshAthletesUi(sel.Id);
         UpdateAthleteDetailPanel();
         MarkDirty();
@@ -537,6 +538,7 @@ public sealed partial class MainWindow : Window
             f.PosesByPerformerId[pid] = new Pose(cx, cy, 0);
         }
 
+        RefreshGroupsUi();
         RefreshAthletesUi(keepId: pid);
         MarkDirty();
 
@@ -646,6 +648,7 @@ public sealed partial class MainWindow : Window
             // ignore
         }
 
+        RefreshGroupsUi();
         RefreshAthletesUi();
         UpdateAthleteDetailPanel();
         MarkDirty();
@@ -695,6 +698,7 @@ public sealed partial class MainWindow : Window
     {
         // 1:1 default mapping: same Id
         var s = new HashSet<Guid> { athleteId };
+        s.IntersectWith(_routine.Cast.Select(p => p.Id));
 
         // If routine maintains an athlete->performer alias map (e.g., inner pairs have two pids),
         // include those performers as well.

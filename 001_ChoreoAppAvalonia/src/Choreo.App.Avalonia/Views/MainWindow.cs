@@ -170,6 +170,7 @@ public sealed partial class MainWindow : Window
         var picker = GetGroupAthletePicker();
         if (picker != null)
         {
+            picker.ItemsSource = null;
             picker.ItemsSource = _routine.Athletes;
         }
 

@@ -1,0 +1,72 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace Choreo.App.Avalonia.Tests;
+
+public class MusicTests
+{
+    /// <summary>Writes a mono 16-bit PCM wav of a quiet 440 Hz tone.</summary>
+    private static string WriteWav(double seconds)
+    {
+        const int rate = 8000;
+        var samples = (int)(rate * seconds);
+        var path = Path.Combine(Path.GetTempPath(), $"cheersketch-{Guid.NewGuid():N}.wav");
+        using var writer = new BinaryWriter(File.Create(path));
+        writer.Write("RIFF"u8);
+        writer.Write(36 + (samples * 2));
+        writer.Write("WAVEfmt "u8);
+        writer.Write(16);
+        writer.Write((short)1);
+        writer.Write((short)1);
+        writer.Write(rate);
+        writer.Write(rate * 2);
+        writer.Write((short)2);
+        writer.Write((short)16);
+        writer.Write("data"u8);
+        writer.Write(samples * 2);
+        for (var i = 0; i < samples; i++)
+        {
+            writer.Write((short)(2000 * Math.Sin(2 * Math.PI * 440 * i / rate)));
+        }
+
+        return path;
+    }
+
+    [AvaloniaFact]
+    public async Task Loading_a_song_plays_it_with_the_count_following_until_stop()
+    {
+        var window = Ui.Open();
+        var wav = WriteWav(3);
+        TestStorage.NextPath = wav;
+
+        window.Tab("Routine").Click("Load Music...");
+        await Ui.WaitUntil(() => window.Get<TextBlock>("LoadedSongText").Text == Path.GetFileName(wav));
+        Assert.StartsWith("0:00 / 0:03", window.Get<TextBlock>("StatusTimeText").Text);
+
+        window.Tab("Routine").Click("30 x 8");
+        Assert.Equal("4800", window.Get<TextBox>("BpmBox").Text);
+
+        window.Tab("Routine").Click("Play");
+        await Ui.WaitUntil(() => window.Floor().CurrentCount > 40);
+
+        window.Tab("Routine").Click("Stop");
+        Assert.Equal(0, window.Get<Slider>("MusicPosSlider").Value);
+    }
+
+    [AvaloniaFact]
+    public async Task Dragging_the_music_slider_moves_the_song_and_so_the_followed_count()
+    {
+        var window = Ui.Open();
+        TestStorage.NextPath = WriteWav(8);
+        window.Tab("Routine").Click("Load Music...");
+        await Ui.WaitUntil(() => window.Get<Slider>("MusicPosSlider").Maximum > 7);
+
+        window.Get<Slider>("MusicPosSlider").Value = 4;
+        window.Tab("Routine").Click("Play");
+
+        await Ui.WaitUntil(() => window.Floor().CurrentCount > 0);
+        Assert.InRange(window.Floor().CurrentCount, 152, 200);
+        window.Tab("Routine").Click("Stop");
+    }
+}
