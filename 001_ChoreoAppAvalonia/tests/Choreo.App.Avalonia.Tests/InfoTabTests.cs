@@ -89,13 +89,13 @@ public class InfoTabTests
         Assert.Equal([window.Performer("P1"), window.Performer("P17")], window.Floor().SelectedIds);
 
         window.Type("GroupNameBox", "Front pair");
-        window.Get<ComboBox>("GroupFormationTypeBox").SelectedItem = GroupFormationType.Line;
+        window.Get<ComboBox>("GroupFormationTypeBox").SelectedItem = GroupFormationType.Block;
         groups.Click("Rotate +45°");
         groups.Click("Rotate +45°");
         Assert.Equal("90°", window.Get<TextBlock>("GroupRotationLabel").Text);
         groups.Click("Create / Update");
         var group = window.Routine().Groups.Single();
-        Assert.Equal(("Front pair", GroupFormationType.Line, 90.0, 2), (group.Name, group.FormationType, group.RotationDeg, group.AthleteIds.Count));
+        Assert.Equal(("Front pair", GroupFormationType.Block, 90.0, 2), (group.Name, group.FormationType, group.RotationDeg, group.AthleteIds.Count));
         Assert.Same(group, groupList.SelectedItem);
         Assert.StartsWith("* ", window.Title);
 
@@ -104,6 +104,8 @@ public class InfoTabTests
         groupList.SelectedItem = group;
         Assert.Equal(2, picker.SelectedItems.Count);
         Assert.Equal("90°", window.Get<TextBlock>("GroupRotationLabel").Text);
+        window.Get<ComboBox>("GroupFormationTypeBox").SelectedItem = GroupFormationType.Line;
+        Assert.Equal(GroupFormationType.Line, group.FormationType);
 
         var before = window.Places("P1", "P17");
         groups.Click("Arrange group on mat");

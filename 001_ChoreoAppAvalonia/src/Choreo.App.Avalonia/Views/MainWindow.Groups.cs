@@ -70,7 +70,6 @@ public sealed partial class MainWindow : Window
         if (GetGroupFormationTypeBox()?.SelectedItem is GroupFormationType type && type != _selectedGroup.FormationType)
         {
             _selectedGroup.FormationType = type;
-            RefreshGroupsUi();
             MarkDirty();
         }
     }
