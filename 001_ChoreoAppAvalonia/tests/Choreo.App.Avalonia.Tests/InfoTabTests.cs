@@ -83,10 +83,16 @@ public class InfoTabTests
         var groups = window.Tab("Groups");
         var picker = window.Get<ListBox>("GroupAthletePicker");
         var groupList = window.Get<ListBox>("GroupList");
-        picker.SelectedItems!.Add(window.Routine().Athletes.Single(a => a.NumberOrLabel == "P1"));
-        picker.SelectedItems.Add(window.Routine().Athletes.Single(a => a.NumberOrLabel == "P17"));
+        groups.Click("Select All");
+        Assert.Equal("17 athletes selected", window.Get<TextBlock>("GroupSelectionCountText").Text);
+        Assert.Equal(17, window.Floor().SelectedIds.Count);
+        groups.Click("Clear");
+        Assert.Empty(window.Floor().SelectedIds);
+        window.ClickMat(18, 10);
+        window.ClickMat(24, 24, RawInputModifiers.Shift);
+        groups.Click("Use Current Mat Selection");
         Assert.Equal("2 athletes selected", window.Get<TextBlock>("GroupSelectionCountText").Text);
-        Assert.Equal([window.Performer("P1"), window.Performer("P17")], window.Floor().SelectedIds);
+        Assert.Equal(2, picker.SelectedItems!.Count);
 
         window.Type("GroupNameBox", "Front pair");
         window.Get<ComboBox>("GroupFormationTypeBox").SelectedItem = GroupFormationType.Block;
@@ -100,7 +106,7 @@ public class InfoTabTests
         Assert.StartsWith("* ", window.Title);
 
         groups.Click("Clear");
-        Assert.Equal("0 athletes selected", window.Get<TextBlock>("GroupSelectionCountText").Text);
+        Assert.Null(groupList.SelectedItem);
         groupList.SelectedItem = group;
         Assert.Equal(2, picker.SelectedItems.Count);
         Assert.Equal("90°", window.Get<TextBlock>("GroupRotationLabel").Text);

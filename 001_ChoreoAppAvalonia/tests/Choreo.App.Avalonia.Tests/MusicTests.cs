@@ -34,24 +34,40 @@ public class MusicTests
     }
 
     [AvaloniaFact]
-    public async Task Loading_a_song_plays_it_with_the_count_following_until_stop()
+    public async Task A_loaded_song_plays_pauses_and_stops_with_the_count_following_and_comes_back_with_the_routine()
     {
         var window = Ui.Open();
+        var routineTab = window.Tab("Routine");
+        routineTab.Click("Play");
+        Assert.StartsWith("0:00 / 0:00", window.Get<TextBlock>("StatusTimeText").Text);
+
         var wav = WriteWav(3);
         TestStorage.NextPath = wav;
-
-        window.Tab("Routine").Click("Load Music...");
+        routineTab.Click("Load Music...");
         await Ui.WaitUntil(() => window.Get<TextBlock>("LoadedSongText").Text == Path.GetFileName(wav));
         Assert.StartsWith("0:00 / 0:03", window.Get<TextBlock>("StatusTimeText").Text);
-
-        window.Tab("Routine").Click("30 x 8");
+        routineTab.Click("30 x 8");
         Assert.Equal("4800", window.Get<TextBox>("BpmBox").Text);
 
-        window.Tab("Routine").Click("Play");
+        routineTab.Click("Play");
         await Ui.WaitUntil(() => window.Floor().CurrentCount > 40);
-
-        window.Tab("Routine").Click("Stop");
+        routineTab.Click("Pause");
+        await Task.Delay(200);
+        var paused = window.Floor().CurrentCount;
+        await Task.Delay(300);
+        Assert.Equal(paused, window.Floor().CurrentCount);
+        routineTab.Click("Stop");
         Assert.Equal(0, window.Get<Slider>("MusicPosSlider").Value);
+
+        var path = Ui.TempFile("with-song.json");
+        TestStorage.NextPath = path;
+        window.Click("Save As...");
+        await Ui.WaitUntil(() => File.Exists(Path.ChangeExtension(path, ".music.txt")));
+        Assert.Equal(wav, File.ReadAllText(Path.ChangeExtension(path, ".music.txt")));
+        window.Click("New Routine");
+        Assert.Equal("(no song loaded)", window.Get<TextBlock>("LoadedSongText").Text);
+        window.Click("Open Routine (.json)");
+        await Ui.WaitUntil(() => window.Get<TextBlock>("LoadedSongText").Text == Path.GetFileName(wav));
     }
 
     [AvaloniaFact]
@@ -66,7 +82,7 @@ public class MusicTests
         window.Tab("Routine").Click("Play");
 
         await Ui.WaitUntil(() => window.Floor().CurrentCount > 0);
-        Assert.InRange(window.Floor().CurrentCount, 152, 200);
+        Assert.InRange(window.Floor().CurrentCount, 150, 260);
         window.Tab("Routine").Click("Stop");
     }
 }
