@@ -121,7 +121,9 @@ public class InfoTabTests
 
         groups.Click("Delete");
         Assert.Empty(window.Routine().Groups);
+        Assert.Empty(groupList.GetRealizedContainers());
         Assert.Equal("New Group", window.Get<TextBox>("GroupNameBox").Text);
+        Assert.False(window.Get<Button>("ArrangeGroupButton").IsEnabled);
     }
 
     [AvaloniaFact]

@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 list.ItemsSource = null;
-                list.ItemsSource = _routine.Groups;
+                list.ItemsSource = _routine.Groups.ToList();
                 list.SelectedItem = _selectedGroup != null && _routine.Groups.Contains(_selectedGroup)
                     ? _selectedGroup
                     : null;
