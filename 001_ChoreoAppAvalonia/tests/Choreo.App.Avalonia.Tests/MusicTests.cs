@@ -84,5 +84,20 @@ public class MusicTests
         await Ui.WaitUntil(() => window.Floor().CurrentCount > 0);
         Assert.InRange(window.Floor().CurrentCount, 150, 260);
         window.Tab("Routine").Click("Stop");
+
+        var tab = window.Tab("Routine");
+        var slider = window.Get<Slider>("MusicPosSlider");
+        tab.Click("Add at current");
+        var eight = window.Routine().PhraseMarkers.Single().EightIndex;
+        slider.Value = 7.5;
+        tab.Click("Jump");
+        Assert.Equal(eight * 8.0 / window.Routine().TotalCounts * slider.Maximum, slider.Value, 3);
+        Assert.StartsWith($"0:0{(int)slider.Value} / 0:08", window.Get<TextBlock>("StatusTimeText").Text);
+
+        window.Get<CheckBox>("FollowMusicCheck").IsChecked = false;
+        slider.Value = 7.5;
+        window.Click("⏮ -8");
+        tab.Click("Jump");
+        Assert.Equal((eight * 8, 7.5), (window.Floor().CurrentCount, slider.Value));
     }
 }

@@ -121,6 +121,11 @@ public sealed partial class MainWindow : Window
 
         // Optional: if the user drags the big timeline slider, try to reposition the audio accordingly.
         // This is approximate (assumes consistent BPM + offset), but helps keep audio roughly in sync while scrubbing.
+        SeekMusicToCurrentCount();
+    }
+
+    private void SeekMusicToCurrentCount()
+    {
         if (GetFollowEnabled() && _audio.IsLoaded)
         {
             var offsetSec = GetOffsetMsValue() / 1000.0;
