@@ -1019,6 +1019,9 @@ namespace Choreo.App.Avalonia.Controls
 
         private void OnPointerWheelChanged(object? sender, PointerWheelEventArgs e)
         {
+            if (e.Delta.Y == 0)
+                return;
+
             // zoom around mouse position
             var mouse = e.GetPosition(this);
 
