@@ -2,9 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using Choreo.Core;
 using Choreo.App.Avalonia.Undo;
@@ -13,7 +11,6 @@ using Avalonia.Media;
 using System.Collections;
 using Avalonia.LogicalTree;
 using Choreo.App.Avalonia.Controls;
-using LibVLCSharp;
 using Choreo.App.Avalonia.Audio;
 
 
