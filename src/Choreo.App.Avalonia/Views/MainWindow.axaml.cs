@@ -354,21 +354,21 @@ public sealed partial class MainWindow : Window
         if (rows.Count == 0)
             return;
 
-        var firstSelectedAthleteId = rows.FirstOrDefault(r => athleteIds.Contains(r.Id));
+        var firstSelectedRow = rows.FirstOrDefault(r => athleteIds.Contains(r.Id));
         var currentRow = list.SelectedItem as AthleteRow;
 
         _suppressAthleteListSelectionSync = true;
         try
         {
-            if (firstSelectedAthleteId is null)
+            if (firstSelectedRow is null)
             {
                 if (currentRow is not null)
                     list.SelectedItem = null;
                 return;
             }
 
-            if (currentRow?.Id != firstSelectedAthleteId.Id)
-                list.SelectedItem = firstSelectedAthleteId;
+            if (currentRow?.Id != firstSelectedRow.Id)
+                list.SelectedItem = firstSelectedRow;
         }
         finally
         {

@@ -297,18 +297,18 @@ public sealed partial class MainWindow : Window
         foreach (var propName in new[] { "SelectedIds", "SelectedPerformerIds" })
         {
             var prop = type.GetProperty(propName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (prop?.GetValue(floor) is System.Collections.IEnumerable ee)
+            if (prop?.GetValue(floor) is System.Collections.IEnumerable selection)
             {
-                return ee.OfType<Guid>().Distinct().ToList();
+                return selection.OfType<Guid>().Distinct().ToList();
             }
         }
 
         foreach (var fieldName in new[] { "_selectedIds", "_selectedPerformerIds", "SelectedIds" })
         {
             var field = type.GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (field?.GetValue(floor) is System.Collections.IEnumerable ee)
+            if (field?.GetValue(floor) is System.Collections.IEnumerable selection)
             {
-                return ee.OfType<Guid>().Distinct().ToList();
+                return selection.OfType<Guid>().Distinct().ToList();
             }
         }
 
