@@ -619,7 +619,7 @@ namespace Choreo.App.Avalonia.Controls
 
                     return new LegendEntry(resolvedId, resolvedNumber, resolvedName, display);
                 })
-                .OrderBy(x => AthleteSortKey(x.Number), Comparer<int>.Create((a, b) => a.CompareTo(b)))
+                .OrderBy(x => AthleteSortKey(x.Number))
                 .ThenBy(x => x.Number, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();

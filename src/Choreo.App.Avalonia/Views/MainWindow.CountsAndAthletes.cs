@@ -131,9 +131,8 @@ public sealed partial class MainWindow : Window
             var offsetSec = GetOffsetMsValue() / 1000.0;
 
             // Prefer "true" audio time if possible (works even if BPM is not perfectly dialed yet).
-            if (TryGetMusicSeconds(out var audioTotal) && audioTotal > 0.5)
+            if (TryGetMusicSeconds(out var duration) && duration > 0.5)
             {
-                var duration = audioTotal;
                 if (duration > 0.5)
                 {
                     var total = Math.Max(1, _routine.TotalCounts);

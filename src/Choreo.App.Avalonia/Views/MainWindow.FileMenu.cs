@@ -403,11 +403,6 @@ public sealed partial class MainWindow
                 _currentFilePath = file.Path.LocalPath;
             }
 
-            if (string.IsNullOrWhiteSpace(_currentFilePath) && file.Path is not null)
-            {
-                _currentFilePath = file.Path.LocalPath;
-            }
-
             BindRoutineToCanvas();
             UpdateFilePathUi();
             RefreshCountsUi();

@@ -485,13 +485,12 @@ namespace Choreo.App.Avalonia.Views
 
             if (TryGetMusicSeconds(out var musicSeconds) && musicSeconds > 0.5)
             {
-                var mSeconds = musicSeconds;
-                if (mSeconds <= 0.5)
+                if (musicSeconds <= 0.5)
                 {
                     return;
                 }
 
-                var nextCount = (int)Math.Floor((effectiveSeconds / mSeconds) * _routine.TotalCounts + 0.000001);
+                var nextCount = (int)Math.Floor((effectiveSeconds / musicSeconds) * _routine.TotalCounts + 0.000001);
                 nextCount = Math.Clamp(nextCount, 0, Math.Max(0, _routine.TotalCounts - 1));
                 if (nextCount != _currentCount)
                 {
@@ -921,9 +920,7 @@ namespace Choreo.App.Avalonia.Views
 
             if (GetFollowEnabled() && _audio.IsLoaded)
             {
-                // Best effort: seek music to the current count if a seek method is available.
-                var m = GetType().GetMethod("SeekMusicToCurrentCount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                m?.Invoke(this, null);
+                SeekMusicToCurrentCount();
             }
 
             RefreshCountsUi();
