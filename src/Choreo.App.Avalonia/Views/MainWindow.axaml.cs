@@ -31,7 +31,6 @@ public sealed partial class MainWindow : Window
     private readonly ObservableCollection<PhraseItem> _phraseItems = new();
     private bool _suppressMusicSlider;
     private string? _musicPath;
-    private bool _suppressAthleteName;
     private bool _suppressAthleteDetail;
     private bool _suppressFloorSelectionSync;
     private bool _suppressAthleteListSelectionSync;
